@@ -1,0 +1,345 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace DeviceAdapter
+{
+	public partial class CDeviceAdapter : IDisposable
+	{
+		public unsafe CDeviceAdapter()
+		{
+			m_bConnected = false;
+			bool flag = false;
+			CUsbCdcConnection* ptr;
+			CUsbCdcConnection* ptr2 = (CUsbCdcConnection*)Module1.@new(572u);
+			try
+			{
+				if (ptr2 != null)
+				{
+					ptr = Module1.constructUsbCdcConnection(ptr2);
+					flag = true;
+				}
+				else
+				{
+					ptr = null;
+					flag = true;
+				}
+			}
+			finally
+			{
+				if (!flag)
+				{
+					Module1.delete(ptr2, 572u);
+				}
+			}
+			m_pUsbCdcConnection = ptr;
+			flag = false;
+			CAutosamplerAdapter* result;
+			CAutosamplerAdapter* ptr3 = (CAutosamplerAdapter*)Module1.@new(5352u);
+			try
+			{
+				if (ptr3 != null)
+				{
+					result = Module1.constructAutosamplerAdapter(ptr3, m_pUsbCdcConnection);
+					flag = true;
+				}
+				else
+				{
+					result = null;
+					flag = true;
+				}
+			}
+			finally
+			{
+				if (!flag)
+				{
+					Module1.delete(ptr3, 5352u);
+				}
+			}
+			m_pSampleChangerAdapter = result;
+			GC.KeepAlive(this);
+		}
+
+		private void release()
+		{
+			terminate();
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool isConnected()
+		{
+			bool result = Module1.isConnected(m_pUsbCdcConnection);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool isConnectedToSimulation()
+		{
+			bool result = Module1.isConnectedToSimulation(m_pUsbCdcConnection);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe int getRfidRSSI()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedRfidRSSI(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe string getReceivedBarcodeSampleData()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			byte* ptr2 = (byte*)Module1.getReceivedBarcode(ptr) + 4;
+			sbyte* value = (sbyte*)ptr2;
+			if (16u <= *(uint*)(ptr2 + 20))
+			{
+				value = (sbyte*)*(int*)ptr2;
+			}
+			string result = new string(value);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe uint getUpdateState()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			uint result = Module1.getUpdateState(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe uint getUpdatePercent()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			uint result = Module1.getUpdatePercent(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe void sendMotorTestCommand(uint motorId, uint param1, uint param2, uint param3)
+		{
+			if (m_pSampleChangerAdapter == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			Module1.sendMessage(m_pUsbCdcConnection, 396u, motorId, param1, param2, param3);
+			GC.KeepAlive(this);
+		}
+
+		public unsafe void sendMotorTestCommand(uint motorId, uint param1, uint param2)
+		{
+			if (m_pSampleChangerAdapter == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			Module1.sendMessage(m_pUsbCdcConnection, 396u, motorId, param1, param2);
+			GC.KeepAlive(this);
+		}
+
+		public unsafe void sendSimulateTestCommand(uint sensorId, uint simValue)
+		{
+			if (m_pSampleChangerAdapter == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			Module1.sendMessage(m_pUsbCdcConnection, 398u, sensorId, simValue);
+			GC.KeepAlive(this);
+		}
+
+		public unsafe int getReceivedAbsPosition(uint motorId)
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedAbsPosition(ptr, motorId);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe int getReceivedRelLiftPosition(uint towerId)
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedRelLiftPosition(ptr, towerId);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe int getReceivedAbsLiftPosition(uint towerId)
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedAbsLiftPosition(ptr, towerId);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool getAndResetReceivedUpdateXYZValuesFlag()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				return false;
+			}
+			bool result = Module1.getAndResetReceivedUpdateXYZValuesFlag(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public unsafe bool getAndResetReceivedUpdateSampleDataFlag()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				return false;
+			}
+			bool result = Module1.getAndResetReceivedUpdateSampleDataFlag(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public int getDeviceAdapterBuildVersionNumber()
+		{
+			return 7527;
+		}
+
+		public int getDeviceAdapterMajorVersion()
+		{
+			return 2;
+		}
+
+		public int getDeviceAdapterMinorVersion()
+		{
+			return 552;
+		}
+
+		public int getDeviceAdapterProtocolVersion()
+		{
+			return 1;
+		}
+
+		public string getDeviceAdapterBuildDate()
+		{
+			return "Mar 19 2024";
+		}
+
+		public unsafe void resetRejectionError()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			Module1.resetRejectionError(ptr);
+			GC.KeepAlive(this);
+		}
+
+		public unsafe int testUSBPorts(sbyte port)
+		{
+			if (port >= 'A' && port <= 'Z')
+			{
+				int result = Module1.testUSBPort(m_pSampleChangerAdapter, port);
+				GC.KeepAlive(this);
+				return result;
+			}
+			return -1;
+		}
+
+		public unsafe int getReceivedRelArmPosition(uint towerId)
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedRelPositionArm(ptr, towerId);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe int getReceivedAbsArmPosition(uint towerId)
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getReceivedAbsPositionArm(ptr, towerId);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		public unsafe void sendSensorTestCommand(uint sensorId, uint param1, uint param2, uint param3, uint param4)
+		{
+			if (m_pSampleChangerAdapter == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			Module1.sendMessage(m_pUsbCdcConnection, 397u, sensorId, param1, param2, param3, param4);
+			GC.KeepAlive(this);
+		}
+
+		public unsafe int getSensorTestValue()
+		{
+			CAutosamplerAdapter* ptr = m_pSampleChangerAdapter;
+			if (ptr == null)
+			{
+				throw new CDeviceAdapterException();
+			}
+			int result = Module1.getSensorTestValue(ptr);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
+		{
+			if (bDisposing)
+			{
+				terminate();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected unsafe CAutosamplerAdapter* m_pSampleChangerAdapter;
+
+		protected unsafe CUsbCdcConnection* m_pUsbCdcConnection;
+
+		protected bool m_bConnected;
+
+		protected List<string> m_availablePortsList;
+	}
+}
