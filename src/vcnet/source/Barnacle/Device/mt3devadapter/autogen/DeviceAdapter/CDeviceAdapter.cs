@@ -65,6 +65,20 @@ namespace DeviceAdapter
 			terminate();
 		}
 
+		public unsafe void terminate()
+		{
+			if (m_pUsbCdcConnection != null)
+			{
+				Module1.destructUsbCdcConnection(m_pUsbCdcConnection);
+				Module1.destructAutosamplerAdapter(m_pSampleChangerAdapter);
+				Module1.delete(m_pSampleChangerAdapter, 5352u);
+				Module1.delete(m_pUsbCdcConnection, 572u);
+				m_pSampleChangerAdapter = null;
+				m_pUsbCdcConnection = null;
+			}
+			GC.KeepAlive(this);
+		}
+
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool isConnected()
 		{
@@ -104,7 +118,7 @@ namespace DeviceAdapter
 			sbyte* value = (sbyte*)ptr2;
 			if (16u <= *(uint*)(ptr2 + 20))
 			{
-				value = (sbyte*)*(int*)ptr2;
+				value = *(sbyte**)ptr2;
 			}
 			string result = new string(value);
 			GC.KeepAlive(this);
