@@ -41,14 +41,14 @@ namespace DeviceAdapter
 					TcpClient client = new TcpClient();
 					client.Connect(IPAddress.Loopback, string.IsNullOrEmpty(simulationPort) ? 10396 : int.Parse(simulationPort));
 					stream = client.GetStream();
-					connection->m_bSimulation = true;
 				}
 				connection->m_hStream = GCHandle.ToIntPtr(GCHandle.Alloc(stream));
+				connection->m_bSimulation = string.IsNullOrEmpty(port);
 				connection->m_bConnected = true;
 			}
 			catch (Exception)
 			{
-				connection->m_bSimulation = false;
+				// Neither opened: not connected, and sendMessage sends nothing.
 			}
 			return connection;
 		}
