@@ -123,6 +123,20 @@ public class DeviceAdapterTests : IDisposable
 		m_simulation.sendBarcode(4, "A-LONGER-BARCODE-OF-32-CHARACTER");
 		waitFor(() => m_adapter.getAndResetReceivedUpdateSampleDataFlag());
 		Assert.Equal("A-LONGER-BARCODE-OF-32-CHARACTER", m_adapter.getReceivedBarcodeSampleData());
+		string[] barcodes = { "A-LONGER-BARCODE-OF-32-CHARACTER", "ANOTHER-BARCODE-OF-29-LETTERS" };
+		new Thread(() =>
+		{
+			for (int i = 0; i < 20000; i++)
+			{
+				m_simulation.sendBarcode(5, barcodes[i % 2]);
+			}
+			m_simulation.sendBarcode(6, "END");
+		}).Start();
+		string read;
+		while ((read = m_adapter.getReceivedBarcodeSampleData()) != "END")
+		{
+			Assert.Contains(read, barcodes);
+		}
 	}
 
 	[Fact]
@@ -153,7 +167,7 @@ public class DeviceAdapterTests : IDisposable
 	}
 
 	[Fact]
-	public void framingErrorDropsTheHeaderOnly()
+	public void framingErrorSkipsTheLongFrame()
 	{
 		m_adapter.Dispose();
 		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -162,8 +176,11 @@ public class DeviceAdapterTests : IDisposable
 		m_adapter = new CDeviceAdapter();
 		using TcpClient device = listener.AcceptTcpClient();
 		listener.Stop();
-		byte[] frames = new byte[20];
-		int[] words = { 404, 65, 404, 1, -9 };
+		byte[] frames = new byte[280];
+		int[] words = new int[70];
+		words[0] = 404;
+		words[1] = 65;
+		new[] { 404, 1, -9 }.CopyTo(words, 67);
 		Buffer.BlockCopy(words, 0, frames, 0, frames.Length);
 		device.GetStream().Write(frames);
 		waitFor(() => m_adapter.getRfidRSSI() == -9);

@@ -116,11 +116,15 @@ namespace DeviceAdapter
 			}
 			byte* ptr2 = (byte*)Module1.getReceivedBarcode(ptr) + 4;
 			sbyte* value = (sbyte*)ptr2;
-			if (16u <= *(uint*)(ptr2 + 20))
+			string result;
+			lock (Module1.m_barcodeLock)
 			{
-				value = *(sbyte**)ptr2;
+				if (16u <= *(uint*)(ptr2 + 20))
+				{
+					value = *(sbyte**)ptr2;
+				}
+				result = new string(value);
 			}
-			string result = new string(value);
 			GC.KeepAlive(this);
 			return result;
 		}

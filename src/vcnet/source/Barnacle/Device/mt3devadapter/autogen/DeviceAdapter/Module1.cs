@@ -12,6 +12,9 @@ namespace DeviceAdapter
 	// The native functions behind CDeviceAdapter. Frames both ways: little-endian uint32 cmd, length (the number of params), params.
 	internal static unsafe class Module1
 	{
+		// Held while the barcode is written here and while CDeviceAdapter reads it.
+		public static readonly object m_barcodeLock = new object();
+
 		public static void* @new(uint size)
 		{
 			return (void*)Marshal.AllocHGlobal((int)size);
@@ -102,6 +105,11 @@ namespace DeviceAdapter
 				message.length = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4));
 				if (message.length > 64)
 				{
+					// Skip the body, so that the next frame's header is read next.
+					for (uint i = 0; i < message.length; i++)
+					{
+						stream.ReadExactly(header, 0, 4);
+					}
 					return EDeviceAdapterReceiveResult.eFramingError;
 				}
 				byte[] body = new byte[4 * message.length];
@@ -230,25 +238,28 @@ namespace DeviceAdapter
 
 		private static void setBarcode(CAutosamplerAdapter* adapter, int position, string text)
 		{
-			SBarcodeSampleData* barcode = &adapter->m_barcode;
-			if (barcode->m_capacity > 15)
+			lock (m_barcodeLock)
 			{
-				Marshal.FreeHGlobal(*(IntPtr*)barcode->m_text);
+				SBarcodeSampleData* barcode = &adapter->m_barcode;
+				if (barcode->m_capacity > 15)
+				{
+					Marshal.FreeHGlobal(*(IntPtr*)barcode->m_text);
+				}
+				sbyte* value = barcode->m_text;
+				if (text.Length > 15)
+				{
+					value = (sbyte*)Marshal.AllocHGlobal(text.Length + 1);
+					*(sbyte**)barcode->m_text = value;
+				}
+				for (int i = 0; i < text.Length; i++)
+				{
+					value[i] = (sbyte)text[i];
+				}
+				value[text.Length] = 0;
+				barcode->m_position = position;
+				barcode->m_length = (uint)text.Length;
+				barcode->m_capacity = text.Length > 15 ? (uint)text.Length : 15u;
 			}
-			sbyte* value = barcode->m_text;
-			if (text.Length > 15)
-			{
-				value = (sbyte*)Marshal.AllocHGlobal(text.Length + 1);
-				*(sbyte**)barcode->m_text = value;
-			}
-			for (int i = 0; i < text.Length; i++)
-			{
-				value[i] = (sbyte)text[i];
-			}
-			value[text.Length] = 0;
-			barcode->m_position = position;
-			barcode->m_length = (uint)text.Length;
-			barcode->m_capacity = text.Length > 15 ? (uint)text.Length : 15u;
 		}
 
 		public static SBarcodeSampleData* getReceivedBarcode(CAutosamplerAdapter* adapter)
