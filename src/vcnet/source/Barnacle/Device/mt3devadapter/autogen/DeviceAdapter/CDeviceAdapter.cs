@@ -9,54 +9,54 @@ namespace DeviceAdapter
 		public unsafe CDeviceAdapter()
 		{
 			m_bConnected = false;
-			bool flag = false;
-			CUsbCdcConnection* ptr;
-			CUsbCdcConnection* ptr2 = (CUsbCdcConnection*)Module1.@new(572u);
+			bool bConstructed = false;
+			CUsbCdcConnection* pConnection;
+			CUsbCdcConnection* pConnectionMemory = (CUsbCdcConnection*)Module1.@new(572u);
 			try
 			{
-				if (ptr2 != null)
+				if (pConnectionMemory != null)
 				{
-					ptr = Module1.constructUsbCdcConnection(ptr2);
-					flag = true;
+					pConnection = Module1.constructUsbCdcConnection(pConnectionMemory);
+					bConstructed = true;
 				}
 				else
 				{
-					ptr = null;
-					flag = true;
+					pConnection = null;
+					bConstructed = true;
 				}
 			}
 			finally
 			{
-				if (!flag)
+				if (!bConstructed)
 				{
-					Module1.delete(ptr2, 572u);
+					Module1.delete(pConnectionMemory, 572u);
 				}
 			}
-			m_pUsbCdcConnection = ptr;
-			flag = false;
-			CAutosamplerAdapter* result;
-			CAutosamplerAdapter* ptr3 = (CAutosamplerAdapter*)Module1.@new(5352u);
+			m_pUsbCdcConnection = pConnection;
+			bConstructed = false;
+			CAutosamplerAdapter* pAdapter;
+			CAutosamplerAdapter* pAdapterMemory = (CAutosamplerAdapter*)Module1.@new(5352u);
 			try
 			{
-				if (ptr3 != null)
+				if (pAdapterMemory != null)
 				{
-					result = Module1.constructAutosamplerAdapter(ptr3, m_pUsbCdcConnection);
-					flag = true;
+					pAdapter = Module1.constructAutosamplerAdapter(pAdapterMemory, m_pUsbCdcConnection);
+					bConstructed = true;
 				}
 				else
 				{
-					result = null;
-					flag = true;
+					pAdapter = null;
+					bConstructed = true;
 				}
 			}
 			finally
 			{
-				if (!flag)
+				if (!bConstructed)
 				{
-					Module1.delete(ptr3, 5352u);
+					Module1.delete(pAdapterMemory, 5352u);
 				}
 			}
-			m_pSampleChangerAdapter = result;
+			m_pSampleChangerAdapter = pAdapter;
 			GC.KeepAlive(this);
 		}
 
@@ -114,14 +114,14 @@ namespace DeviceAdapter
 			{
 				throw new CDeviceAdapterException();
 			}
-			byte* ptr2 = (byte*)Module1.getReceivedBarcode(ptr) + 4;
-			sbyte* value = (sbyte*)ptr2;
+			SBarcodeSampleData* barcode = Module1.getReceivedBarcode(ptr);
+			sbyte* value = barcode->m_text;
 			string result;
 			lock (Module1.m_barcodeLock)
 			{
-				if (16u <= *(uint*)(ptr2 + 20))
+				if (16u <= barcode->m_capacity)
 				{
-					value = *(sbyte**)ptr2;
+					value = *(sbyte**)barcode->m_text;
 				}
 				result = new string(value);
 			}
